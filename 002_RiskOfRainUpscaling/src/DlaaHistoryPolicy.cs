@@ -2,6 +2,18 @@ using System;
 
 namespace RiskOfRainUpscaling
 {
+    [Flags]
+    internal enum DlaaResetReason
+    {
+        None = 0,
+        FirstFrame = 1,
+        FrameGap = 2,
+        TimeGap = 4,
+        PositionJump = 8,
+        RotationJump = 16,
+        FovChange = 32
+    }
+
     /// <summary>
     /// Small movement keeps the DLAA history; frame gaps, time gaps,
     /// teleports and rapid cuts do not.

@@ -2,6 +2,8 @@ using System;
 
 namespace RiskOfRainUpscaling
 {
+    internal enum DlaaPlacement { BeforePostProcessing, EndOfEffects }
+
     /// <summary>Pure DLSS rules, kept testable outside Unity and the GPU.</summary>
     internal static class DlssPolicy
     {

@@ -3,6 +3,18 @@ using UnityEngine;
 
 namespace RiskOfRainUpscaling
 {
+    internal enum DlssQuality { DLAA, Quality, Balanced, Performance, UltraPerformance }
+
+    internal enum DlssQualityLevel { Off, DLAA, Quality, Balanced, Performance, UltraPerformance }
+
+    internal enum UpscalerBackend { Auto, DLSS, FSR }
+
+    internal enum DlssPreset { Default, K, M, L, J, E }
+
+    internal enum OutlineMode { FullResolution, Temporal }
+
+    internal enum FrameGenerationMode { Off, X2, X3, X4, X5, X6 }
+
     /// <summary>
     /// Holds every bound config entry; the QualityLevel and GenerationMode properties pack an
     /// on/off flag and a stored level into one menu value.

@@ -48,7 +48,7 @@ internal sealed class ReflexFrameLimiter : IDisposable
         {
             // On any failure all of this Harmony id's patches are undone and ownership released,
             // so a half-installed hook never stays.
-            harmony.UnpatchSelf(); if (ReferenceEquals(instance, this)) instance = null;
+            harmony.UnpatchAll(HarmonyId); if (ReferenceEquals(instance, this)) instance = null;
             log.Warning("REFLEX_LIMITER_HOOK_FAILED " + exception.Message);
         }
     }
@@ -94,7 +94,7 @@ internal sealed class ReflexFrameLimiter : IDisposable
         if (disposed) return;
         disposed = true;
         if (!patched) return;
-        vsyncLimiter.Dispose(); controller.Dispose(); harmony.UnpatchSelf();
+        vsyncLimiter.Dispose(); controller.Dispose(); harmony.UnpatchAll(HarmonyId);
         if (ReferenceEquals(instance, this)) instance = null; log.Info("REFLEX_LIMITER_RETIRED fps_max hooks removed.");
     }
 }

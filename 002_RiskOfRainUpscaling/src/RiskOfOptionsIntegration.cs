@@ -1,3 +1,4 @@
+using BepInEx;
 using BepInEx.Configuration;
 using RiskOfOptions;
 using RiskOfOptions.Options;
@@ -165,6 +166,17 @@ namespace RiskOfRainUpscaling
             }
         }
 
+        private static ConfigFile menuValues;
+        /// <summary>
+        /// The menu's options need a config entry of their own type; these live in a file of their
+        /// own that is never saved, so no setting is added to the mod's config.
+        /// </summary>
+        private static ConfigEntry<T> MenuEntry<T>(string name, T value, string description)
+        {
+            menuValues ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".menu.cfg"), false) { SaveOnConfigSet = false };
+            return menuValues.Bind("Graphics", name, value, description);
+        }
+
         private sealed class DynamicLabel
         {
             private readonly Func<string> text;
@@ -175,6 +187,13 @@ namespace RiskOfRainUpscaling
         private sealed class GameFrameRateOption : IntFieldOption
         {
             private readonly GameFrameRateSetting setting;
+
+            internal GameFrameRateOption(GameFrameRateSetting setting)
+                : base(MenuEntry("FPS Cap", setting.Value, GameFrameRateSetting.Description),
+                    new IntFieldConfig { name = "FPS Cap", category = "Graphics", description = GameFrameRateSetting.Description })
+            {
+                this.setting = setting;
+            }
 
             protected override void SetProperties()
             {
@@ -194,6 +213,14 @@ namespace RiskOfRainUpscaling
         {
             private readonly Func<T> read;
             private readonly Action<T> write;
+
+            internal LiveChoice(string name, string description, Func<T> read, Action<T> write, bool restartRequired)
+                : base(MenuEntry(name, read(), description),
+                    new ChoiceConfig { name = name, category = "Graphics", description = description, restartRequired = restartRequired })
+            {
+                this.read = read;
+                this.write = write;
+            }
 
             protected override void SetProperties()
             {

@@ -179,10 +179,10 @@ namespace RiskOfRainUpscaling
             return texture;
         }
         /// <summary>
-        /// Without upscaling, outlines are always recorded temporally. With upscaling the Off mode
-        /// turns them off.
+        /// Without upscaling, outlines are always recorded temporally. With upscaling the Full
+        /// Resolution mode draws them at display size instead.
         /// </summary>
-        bool TemporalOutlinesWanted { get { return !Upscaled || Outlines != OutlineMode.Off; } }
+        bool TemporalOutlinesWanted { get { return !Upscaled || Outlines != OutlineMode.FullResolution; } }
         /// <summary>
         /// Must run once after construction. It patches PostProcessLayer.OnPreCull only once per
         /// process; a second session on the same layer throws before any state is changed.

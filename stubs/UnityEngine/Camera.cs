@@ -178,8 +178,7 @@ namespace UnityEngine
                 for (int y = 0; y < color.Height; y++)
                 {
                     float t = (y + 0.5f) / color.Height;
-                    var sky = new Color(0.75f - 0.4f * t, 0.8f - 0.25f * t, 0.9f - 0.05f * t, 1);
-                    for (int x = 0; x < color.Width; x++) color[x, y] = sky;
+                    color.FillRows(y, y + 1, new Color(0.75f - 0.4f * t, 0.8f - 0.25f * t, 0.9f - 0.05f * t, 1));
                 }
         }
     }

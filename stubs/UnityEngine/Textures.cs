@@ -35,25 +35,32 @@ namespace UnityEngine
             get { float* p = Data + (y * Width + x) * 4; return new Color(p[0], p[1], p[2], p[3]); }
             set { float* p = Data + (y * Width + x) * 4; p[0] = value.r; p[1] = value.g; p[2] = value.b; p[3] = value.a; }
         }
-        internal void Fill(Color color) { for (int i = 0, n = Width * Height; i < n; i++) this[i % Width, i / Width] = color; }
-        /// <summary>Bilinear sample at normalised coordinates (0..1, bottom-left origin).</summary>
-        internal Color Sample(float u, float v)
+        internal void Fill(Color color) => FillRows(0, Height, color);
+        internal void FillRows(int from, int to, Color color)
         {
-            float fx = Mathf.Clamp(u * Width - 0.5f, 0, Width - 1), fy = Mathf.Clamp(v * Height - 0.5f, 0, Height - 1);
-            int x0 = (int)fx, y0 = (int)fy, x1 = Math.Min(x0 + 1, Width - 1), y1 = Math.Min(y0 + 1, Height - 1);
-            float tx = fx - x0, ty = fy - y0;
-            Color a = this[x0, y0], b = this[x1, y0], c = this[x0, y1], d = this[x1, y1];
-            float Mix(float p, float q, float r, float s) => (p * (1 - tx) + q * tx) * (1 - ty) + (r * (1 - tx) + s * tx) * ty;
-            return new Color(Mix(a.r, b.r, c.r, d.r), Mix(a.g, b.g, c.g, d.g), Mix(a.b, b.b, c.b, d.b), Mix(a.a, b.a, c.a, d.a));
+            for (float* p = Data + from * Width * 4, end = Data + to * Width * 4; p < end; p += 4) { p[0] = color.r; p[1] = color.g; p[2] = color.b; p[3] = color.a; }
         }
-        /// <summary>Resamples source over the whole of this buffer.</summary>
+        /// <summary>Resamples source (bilinear) over the whole of this buffer.</summary>
         internal void CopyFrom(PixelBuffer source)
         {
             if (source == null || source == this) return;
             if (source.Width == Width && source.Height == Height) { Buffer.MemoryCopy(source.Data, Data, Width * Height * 16L, Width * Height * 16L); return; }
+            int sw = source.Width, sh = source.Height;
+            float* from = source.Data, to = Data;
             for (int y = 0; y < Height; y++)
+            {
+                float fy = Mathf.Clamp((y + 0.5f) * sh / Height - 0.5f, 0, sh - 1);
+                int y0 = (int)fy, y1 = Math.Min(y0 + 1, sh - 1);
+                float ty = fy - y0;
                 for (int x = 0; x < Width; x++)
-                    this[x, y] = source.Sample((x + 0.5f) / Width, (y + 0.5f) / Height);
+                {
+                    float fx = Mathf.Clamp((x + 0.5f) * sw / Width - 0.5f, 0, sw - 1);
+                    int x0 = (int)fx, x1 = Math.Min(x0 + 1, sw - 1);
+                    float tx = fx - x0;
+                    float* a = from + (y0 * sw + x0) * 4, b = from + (y0 * sw + x1) * 4, c = from + (y1 * sw + x0) * 4, d = from + (y1 * sw + x1) * 4;
+                    for (int k = 0; k < 4; k++) *to++ = (a[k] * (1 - tx) + b[k] * tx) * (1 - ty) + (c[k] * (1 - tx) + d[k] * tx) * ty;
+                }
+            }
         }
         public void Dispose()
         {

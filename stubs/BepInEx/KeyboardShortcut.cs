@@ -23,10 +23,18 @@ namespace BepInEx.Configuration
         public KeyCode MainKey { get; }
         public IEnumerable<KeyCode> Modifiers => modifiers ?? Enumerable.Empty<KeyCode>();
 
-        /// <summary>True in the frame the main key goes down while every modifier is held.</summary>
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        /// <summary>True while the main key and every modifier are held.</summary>
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
+        private static readonly KeyCode[] modifierKeys = { KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftShift, KeyCode.RightShift, KeyCode.LeftAlt, KeyCode.RightAlt };
+
+        /// <summary>True in the frame the main key goes down with exactly this combination's modifiers held.</summary>
+        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersMatch();
+        /// <summary>True while the main key and exactly this combination's modifiers are held.</summary>
+        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersMatch();
+        private bool ModifiersMatch()
+        {
+            var wanted = Modifiers.ToArray();
+            var main = MainKey;
+            return wanted.All(Input.GetKey) && modifierKeys.All(key => key == main || wanted.Contains(key) || !Input.GetKey(key));
+        }
 
         public override string ToString() => string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
 

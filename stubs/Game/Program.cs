@@ -71,8 +71,12 @@ namespace RiskOfRain2
                 case "scene": LoadScene(argument); break;
                 case "options": foreach (var row in (string[])Menu("Page", "telvivex.riskofrainupscaling") ?? Array.Empty<string>()) Console.WriteLine(row); break;
                 case "option":
+                    // Option names and values may both hold spaces: the longest name the page knows wins.
                     var parts = argument.Split(' ');
-                    Console.WriteLine(Menu("Set", "telvivex.riskofrainupscaling", string.Join(" ", parts.Take(parts.Length - 1)), parts.Last()));
+                    object answer = null;
+                    for (int split = parts.Length - 1; split > 0 && (answer == null || answer.ToString().StartsWith("Unknown option")); split--)
+                        answer = Menu("Set", "telvivex.riskofrainupscaling", string.Join(" ", parts.Take(split)), string.Join(" ", parts.Skip(split)));
+                    Console.WriteLine(answer);
                     break;
                 case "fps_max": Console.WriteLine(RoR2.Console.instance.SubmitCmd("fps_max " + argument)); break;
                 case "vsync": QualitySettings.vSyncCount = int.Parse(argument, CultureInfo.InvariantCulture); break;

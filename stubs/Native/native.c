@@ -22,6 +22,7 @@
 #define EXPORT(type, name) __attribute__((visibility("default"))) type RiskOfRainUpscaling_##name
 enum { OFF, ERROR, WARNING, INFO, DEBUG };
 enum { AUTO, DLSS, FSR };
+enum { MIN_RENDER = 32 };
 
 typedef struct { int width, height; float *rgba; } Tex;
 typedef struct { uint32_t Size, Version; int32_t Width, Height; Tex *Depth; } SceneInputsDescription;
@@ -329,10 +330,11 @@ EXPORT(int, SetSharpness)(float value)
 
 EXPORT(void *, UpscalerCreate)(const UpscalerDescription *d)
 {
+    /* Like the SDKs, the upscaler needs a minimum render size to reconstruct from. */
     if (!d || d->Size != sizeof *d || d->Version != 2 || !d->Color || !d->Depth || !d->Motion || !d->Output ||
-        d->Width <= 0 || d->Height <= 0 || d->OutputWidth <= 0 || d->OutputHeight <= 0 || d->Width > d->OutputWidth) {
-        say(ERROR, "UpscalerCreate rejected: Size=%u (expected %zu) Version=%u (expected 2), textures and sizes %dx%d -> %dx%d must be set",
-            d ? d->Size : 0, sizeof *d, d ? d->Version : 0, d ? d->Width : 0, d ? d->Height : 0, d ? d->OutputWidth : 0, d ? d->OutputHeight : 0);
+        d->Width < MIN_RENDER || d->Height < MIN_RENDER || d->OutputWidth <= 0 || d->OutputHeight <= 0 || d->Width > d->OutputWidth) {
+        say(ERROR, "UpscalerCreate rejected: Size=%u (expected %zu) Version=%u (expected 2), textures must be set and sizes %dx%d -> %dx%d at least %dx%d",
+            d ? d->Size : 0, sizeof *d, d ? d->Version : 0, d ? d->Width : 0, d ? d->Height : 0, d ? d->OutputWidth : 0, d ? d->OutputHeight : 0, MIN_RENDER, MIN_RENDER);
         return NULL;
     }
     Upscaler *u = calloc(1, sizeof *u);

@@ -14,13 +14,13 @@ namespace UnityEngine.Rendering.PostProcessing
         private CommandBuffer m_LegacyCmdBuffer;
         private PostProcessResources m_Resources;
         private Camera m_Camera;
-        private bool volumesDirty;
         private readonly Dictionary<Type, PostProcessEffectSettings> bundles = new Dictionary<Type, PostProcessEffectSettings>();
 
         public void Init(PostProcessResources resources) => m_Resources = resources;
         public T GetSettings<T>() where T : PostProcessEffectSettings, new()
             => (T)(bundles.TryGetValue(typeof(T), out var found) ? found : bundles[typeof(T)] = new T());
-        public void OnGlobalVolumesDirty() => volumesDirty = true;
+        /// <summary>The stand-in has no volumes to blend again, so there is nothing to mark.</summary>
+        public void OnGlobalVolumesDirty() { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnPreCull()
@@ -32,7 +32,6 @@ namespace UnityEngine.Rendering.PostProcessing
                 m_Camera.AddCommandBuffer(CameraEvent.BeforeImageEffects, m_LegacyCmdBuffer);
             }
             m_LegacyCmdBuffer.Clear();
-            volumesDirty = false;
             int width = m_Camera.pixelWidth, height = m_Camera.pixelHeight;
             var context = new PostProcessRenderContext { camera = m_Camera, command = m_LegacyCmdBuffer, source = BuiltinRenderTextureType.CameraTarget, destination = BuiltinRenderTextureType.CameraTarget };
             context.SetSize(width, height);

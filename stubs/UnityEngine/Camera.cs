@@ -93,11 +93,13 @@ namespace UnityEngine
         /// <summary>Renders in Unity's built-in order; image effects get an intermediate target and run as the OnRenderImage chain.</summary>
         internal void Render()
         {
+            // Unity renders nothing for a camera without pixels.
+            if (pixelWidth < 1 || pixelHeight < 1) return;
             onPreCull?.Invoke(this);
             foreach (var component in Behaviours()) Messages.Send(component, "OnPreCull");
             onPreRender?.Invoke(this);
             foreach (var component in Behaviours()) Messages.Send(component, "OnPreRender");
-            int width = Math.Max(1, pixelWidth), height = Math.Max(1, pixelHeight);
+            int width = pixelWidth, height = pixelHeight;
             var target = targetTexture ? targetTexture : Player.Display;
             var effects = Behaviours().Where(c => Messages.Has(c, "OnRenderImage")).ToList();
             var temporaries = new List<RenderTexture>();

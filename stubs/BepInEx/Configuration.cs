@@ -150,7 +150,6 @@ namespace BepInEx.Configuration
 
         public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
         /// <summary>Text that does not convert leaves the value as it is, with a warning.</summary>
-        public void SetSerializedValue(string value) { if (TryConvert(value, out object converted)) BoxedValue = converted; }
 
         private protected bool TryConvert(string text, out object value)
         {

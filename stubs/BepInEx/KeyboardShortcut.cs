@@ -27,8 +27,6 @@ namespace BepInEx.Configuration
 
         /// <summary>True in the frame the main key goes down with exactly this combination's modifiers held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersMatch();
-        /// <summary>True while the main key and exactly this combination's modifiers are held.</summary>
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersMatch();
         private bool ModifiersMatch()
         {
             var wanted = Modifiers.ToArray();

@@ -65,7 +65,7 @@ namespace UnityEngine.Rendering.PostProcessing
         internal void SetSize(int w, int h)
         {
             width = screenWidth = w; height = screenHeight = h;
-            m_sourceDescriptor = new RenderTextureDescriptor { width = w, height = h, colorFormat = RenderTextureFormat.ARGBHalf };
+            m_sourceDescriptor = new RenderTextureDescriptor { width = w, height = h };
         }
     }
 
@@ -99,7 +99,7 @@ namespace UnityEngine.Rendering.PostProcessing
         }
     }
 
-    public class ParameterOverride<T> { public T value; public bool overrideState; }
+    public class ParameterOverride<T> { public T value; }
     public sealed class BoolParameter : ParameterOverride<bool> { }
     public sealed class FloatParameter : ParameterOverride<float> { }
 

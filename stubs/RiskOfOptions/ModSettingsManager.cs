@@ -59,7 +59,7 @@ namespace RiskOfOptions
         }
 
         private static IEnumerable<BaseOption> Options(string modGuid)
-            => ModSettingsManager.Mods.TryGetValue(modGuid, out var mod) ? mod.Options.Where(o => !o.Settings.hidden) : Enumerable.Empty<BaseOption>();
+            => ModSettingsManager.Mods.TryGetValue(modGuid, out var mod) ? mod.Options : Enumerable.Empty<BaseOption>();
         private static bool Disabled(BaseOption option) => option.Settings.checkIfDisabled?.Invoke() ?? false;
         private static string Line(BaseOption option)
             => "[" + option.Category + "] " + option.Name + " = " + option.Show() + (Disabled(option) ? " (disabled)" : "") + (option.Settings.restartRequired ? " (restart required)" : "");

@@ -16,7 +16,6 @@ namespace RiskOfOptions.OptionConfigs
         public string category;
         public string description;
         public bool restartRequired;
-        public bool hidden;
         public IsDisabledDelegate checkIfDisabled;
     }
     public class ChoiceConfig : BaseOptionConfig { }

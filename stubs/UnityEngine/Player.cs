@@ -65,10 +65,10 @@ namespace UnityEngine
         private static IEnumerable<MonoBehaviour> Behaviours() => Object.FindObjectsOfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled);
         internal static void RunUpdate()
         {
-            foreach (var behaviour in Behaviours())
+            foreach (var behaviour in Behaviours().Where(b => !b.Started))
             {
-                if (!behaviour.Awoken) { behaviour.Awoken = true; Messages.Send(behaviour, "Awake"); }
-                if (!behaviour.Started) { behaviour.Started = true; Messages.Send(behaviour, "Start"); }
+                behaviour.Started = true;
+                Messages.Send(behaviour, "Start");
             }
             foreach (var behaviour in Behaviours()) Messages.Send(behaviour, "Update");
             Resume(false);
@@ -101,7 +101,6 @@ namespace UnityEngine
         public static float unscaledTime => (float)Player.Clock.Elapsed.TotalSeconds;
         public static float realtimeSinceStartup => (float)Player.Clock.Elapsed.TotalSeconds;
         public static float unscaledDeltaTime { get; internal set; }
-        public static float deltaTime => unscaledDeltaTime * timeScale;
         public static float timeScale { get; set; } = 1;
     }
 
@@ -111,7 +110,6 @@ namespace UnityEngine
         public static string version => "1.3 (stand-in)";
         public static int targetFrameRate { get; set; } = -1;
         public static bool isFocused { get; internal set; } = true;
-        public static bool isPlaying => true;
     }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
@@ -157,7 +155,6 @@ namespace UnityEngine
     {
         public static bool GetKey(KeyCode key) => Player.Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Player.Held.Contains(key);
-        public static bool anyKeyDown => Player.Held.Count > 0;
     }
 
     public enum EventType { MouseDown = 0, MouseUp = 1, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8 }
@@ -249,8 +246,6 @@ namespace UnityEngine.LowLevel
         public Type type;
         public PlayerLoopSystem[] subSystemList;
         public UpdateFunction updateDelegate;
-        public IntPtr updateFunction;
-        public IntPtr loopConditionFunction;
     }
 
     /// <summary>The loop tree; Get and Set copy it, as Unity does, so edits apply only once set.</summary>

@@ -71,7 +71,6 @@ namespace UnityEngine.Rendering
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate void RenderEvent(int eventId, IntPtr data);
         private readonly List<Action<CommandContext>> commands = new List<Action<CommandContext>>();
         public string name { get; set; }
-        public int sizeInBytes => commands.Count * 16;
 
         internal void Execute(Camera camera)
         {

@@ -117,8 +117,6 @@ namespace UnityEngine
     {
         public int width { get; set; }
         public int height { get; set; }
-        public RenderTextureFormat colorFormat { get; set; }
-        public int depthBufferBits { get; set; }
     }
 
     public sealed class RenderTexture : Texture
@@ -131,7 +129,6 @@ namespace UnityEngine
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor { width = width, height = height, colorFormat = format, depthBufferBits = depth };
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.ARGB32, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         { TextureWidth = width; TextureHeight = height; this.depth = depth; this.format = format; }
@@ -197,7 +194,6 @@ namespace UnityEngine
         public int FindPass(string passName) => Array.IndexOf(shader?.Passes ?? Array.Empty<string>(), passName);
         public string GetPassName(int pass) => shader.Passes[pass];
         public void SetTexture(string name, Texture value) => properties[name] = value;
-        public Texture GetTexture(string name) => properties.TryGetValue(name, out var v) ? v as Texture : null;
         public void SetColor(string name, Color value) => properties[name] = value;
         public Color GetColor(string name) => properties.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
     }

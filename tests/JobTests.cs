@@ -289,7 +289,7 @@ public class Job12ProfilingTests
     [Fact]
     public void Profiling_writes_labels_times_and_context()
     {
-        using var game = Play(Info, "option Cost Profiling On;fps_max 30;frames 70"); // profile.log is written every 2 s
+        using var game = Play(Info, "option Cost Profiling On;fps_max 30;frames 80"); // profile.log is written every 2 s
         Assert.Contains("PROFILING on; see profile.log", game.Output);
         string profile = game.Read("BepInEx", "RiskOfRainUpscaling-Diagnostics", "profile.log");
         Assert.Contains("\nContext: upscaling=DLAA upscaler=FSR ", profile);

@@ -45,7 +45,7 @@ namespace RiskOfOptions
     /// <summary>Host API: the Mod Options page of a mod, and setting one of its options as the menu does.</summary>
     public static class ModOptionsMenu
     {
-        /// <summary>One line per visible option: "[Category] Name = value", then " (disabled)" and " (restart required)" when they apply.</summary>
+        /// <summary>One line per option: "[Category] Name = value", then " (disabled)" and " (restart required)" when they apply.</summary>
         public static IEnumerable<string> Page(string modGuid) => Options(modGuid).Select(Line).ToList();
 
         /// <summary>Sets the named option (case-insensitive) from text; returns its new line, or why it was not set.</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -106,7 +107,7 @@ public class Job03UpscalingTests
     [Fact]
     public void Performance_is_half_size_and_a_change_to_DLAA_reattaches_at_native_size()
     {
-        using var game = Play(Info + "[Upscaling]\nQuality = Performance\nUpscaler = DLSS\nDLSS Preset = K\nMipBiasOffset = 3\n", "frames 2;option Upscaler Quality DLAA;frames 1");
+        using var game = Play(Info + "[Upscaling]\nQuality = Performance\nUpscaler = DLSS\nDLSS Preset = K\nMipBiasOffset = 3\n", "frames 2;hud;option Upscaler Quality DLAA;frames 1");
         string first = game.Output.Before("Set [Graphics]"), second = game.Output.After("Set [Graphics]");
         Assert.Matches(@"PIPELINE_ATTACHED role=local-gameplay .* world=160x90 output=320x180 .*quality=Performance", first);
         // MipBiasOffset 3 is out of range: clamped to 0, the bias is log2(1/2) alone.
@@ -120,6 +121,15 @@ public class Job03UpscalingTests
         Assert.Contains("PIPELINE_DETACHED reason=camera/resolution/configuration changed", second);
         Assert.Matches(@"UPSCALER_ATTACHED quality=DLAA .*render=320x180 output=320x180 jitterPhases=8 mipBias=0\.000", second);
         Assert.Matches(@"PIPELINE_ATTACHED .* world=320x180 output=320x180 .*quality=DLAA", second);
+        // The HUD places at display positions: at Performance as at native size, within the jitter (one display pixel).
+        using var native = Play(Info, "frames 2;hud");
+        const string placement = @"HUD RoR2.UI.HighlightRect.WorldToGUIPoint \((.+), (.+)\)";
+        Match low = Regex.Match(first, placement), full = Regex.Match(native.Output, placement);
+        for (int i = 1; i <= 2; i++)
+        {
+            float expected = float.Parse(full.Groups[i].Value, CultureInfo.InvariantCulture);
+            Assert.InRange(float.Parse(low.Groups[i].Value, CultureInfo.InvariantCulture), expected - 1, expected + 1);
+        }
     }
 }
 

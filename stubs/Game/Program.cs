@@ -1,7 +1,8 @@
 // Stand-in for the game: boots BepInEx's preloader and chainloader on a game folder, builds the
 // title, lobby and stage scenes the mod works on, and plays the commands a player gives on
-// standard input, one a line, until "quit" or the end of input.
+// standard input, one a line (what follows a "#" is a note), until "quit" or the end of input.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -25,9 +26,40 @@ namespace RiskOfRain2
         private void Update() => transform.rotation = Quaternion.Euler(0, 4 * (float)Math.Sin(Time.frameCount * 0.05), 0);
     }
 
+    /// <summary>
+    /// The HUD's world-to-UI placements, made each frame where the game makes them: health bars,
+    /// indicators, highlight rects, point viewers and tooltips in the HUD's update, damage numbers at
+    /// the UI camera's pre-cull. "hud" prints the last frame's.
+    /// </summary>
+    internal sealed class HudPlacements : MonoBehaviour
+    {
+        internal static readonly Dictionary<string, string> Last = new Dictionary<string, string>();
+        internal CameraRigController rig;
+        internal Transform body, chest;
+        private readonly Indicator indicator = new Indicator();
+        private CombatHealthBarViewer healthBars;
+        private PointViewer pointViewer;
+
+        private void Awake() { healthBars = gameObject.AddComponent<CombatHealthBarViewer>(); pointViewer = gameObject.AddComponent<PointViewer>(); }
+
+        private void Update()
+        {
+            Camera scene = rig.sceneCam, ui = rig.uiCam;
+            indicator.position = body.position;
+            Last["RoR2.UI.CombatHealthBarViewer.UpdateAllHealthbarPositions"] = healthBars.UpdateAllHealthbarPositions(scene, ui, body.position).ToString();
+            Last["RoR2.Indicator.PositionForUI"] = indicator.PositionForUI(scene, ui).ToString();
+            Last["RoR2.PositionIndicator.UpdatePositions"] = PositionIndicator.UpdatePositions(scene, body.position).ToString();
+            Last["RoR2.UI.HighlightRect.WorldToGUIPoint"] = HighlightRect.WorldToGUIPoint(scene, chest.position).ToString();
+            Last["RoR2.UI.PointViewer.UpdateAllElementPositions"] = pointViewer.UpdateAllElementPositions(scene, ui, chest.position).ToString();
+            Last["RoR2.UI.TooltipController.SetTooltip"] = TooltipController.SetTooltip(ui, new Vector3(Screen.width * 0.75f, Screen.height * 0.25f, 0)).ToString();
+        }
+
+        private void OnPreCull() => Last["RoR2.DamageDisplay.OnUICameraPreCull"] = DamageDisplay.OnUICameraPreCull(rig.sceneCam, body.position).ToString();
+    }
+
     internal static class Program
     {
-        private const string Help = "commands: frames N | key F10[+LeftControl] | scene title|lobby|stage | option NAME VALUE | options | fps_max N | vsync N | focus on|off | screen WxH | gui | quit";
+        private const string Help = "commands: frames N | key F10[+LeftControl] | scene title|lobby|stage | option NAME VALUE | options | fps_max N | vsync N | focus on|off | screen WxH | gui | hud | quit";
         private static readonly Shader lit = new Shader("Hopoo Games/Deferred/Standard", "Deferred", "ShadowCaster", "MotionVectors");
         private static readonly Shader particles = new Shader("Hopoo Games/FX/Cloud Remap", "ForwardBase");
 
@@ -46,8 +78,8 @@ namespace RiskOfRain2
             LoadScene("stage");
             Console.WriteLine(Help);
             string line;
-            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
-                Run(line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries));
+            while ((line = Console.ReadLine()) != null && (line = line.Split('#')[0].Trim()) != "quit")
+                Run(line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries));
             foreach (var gameObject in Object.FindObjectsOfType<GameObject>()) Object.DestroyImmediate(gameObject);
             return 0;
         }
@@ -59,7 +91,8 @@ namespace RiskOfRain2
             {
                 case null: break;
                 case "frames":
-                    for (int i = int.Parse(argument, CultureInfo.InvariantCulture); i > 0; i--)
+                    if (!Number(argument, out int frames)) goto default;
+                    for (int i = frames; i > 0; i--)
                     {
                         Player.RunFrame();
                         foreach (var dialog in SimpleDialogBox.Shown) Console.WriteLine("DIALOG " + dialog);
@@ -79,16 +112,23 @@ namespace RiskOfRain2
                     Console.WriteLine(answer);
                     break;
                 case "fps_max": Console.WriteLine(RoR2.Console.instance.SubmitCmd("fps_max " + argument)); break;
-                case "vsync": QualitySettings.vSyncCount = int.Parse(argument, CultureInfo.InvariantCulture); break;
+                case "vsync":
+                    if (!Number(argument, out int vSyncCount)) goto default;
+                    QualitySettings.vSyncCount = vSyncCount;
+                    break;
                 case "focus": Player.SetFocus(argument == "on"); break;
                 case "screen":
                     var size = argument.Split('x');
-                    Player.SetScreen(int.Parse(size[0], CultureInfo.InvariantCulture), int.Parse(size[1], CultureInfo.InvariantCulture));
+                    if (size.Length != 2 || !Number(size[0], out int width) || !Number(size[1], out int height)) goto default;
+                    Player.SetScreen(width, height);
                     break;
                 case "gui": foreach (var draw in Player.GuiDraws) Console.WriteLine("GUI " + draw); break;
+                case "hud": foreach (var placement in HudPlacements.Last) Console.WriteLine("HUD " + placement.Key + " " + placement.Value); break;
                 default: Console.WriteLine(Help); break;
             }
         }
+
+        private static bool Number(string text, out int value) => int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
 
         /// <summary>The Mod Options page of Risk of Options, when that mod is installed.</summary>
         private static object Menu(string method, params object[] arguments)
@@ -104,6 +144,7 @@ namespace RiskOfRain2
         {
             if (name != "title" && name != "lobby" && name != "stage") { Console.WriteLine(Help); return; }
             UnityEngine.SceneManagement.SceneManager.LoadScene(name);
+            HudPlacements.Last.Clear();
             var rig = BuildRig();
             if (name == "title") new GameObject("MainMenu").AddComponent<MainMenuController>();
             else if (name == "lobby") new GameObject("PreGameController").AddComponent<PreGameController>();
@@ -120,6 +161,8 @@ namespace RiskOfRain2
                 chest.gameObject.AddComponent<Highlight>().targetRenderer = chest;
                 var shrine = Sphere("Shrine", new Vector3(4, 0, 16), 2f, new Color(0.5f, 0.6f, 0.8f));
                 shrine.gameObject.AddComponent<Highlight>().targetRenderer = shrine;
+                var placements = rig.uiCam.gameObject.AddComponent<HudPlacements>();
+                placements.rig = rig; placements.body = body.transform; placements.chest = chest.transform;
                 var smoke = new GameObject("Smoke") { transform = { position = new Vector3(1, 1, 9), localScale = Vector3.one * 3 } }.AddComponent<ParticleSystemRenderer>();
                 smoke.sharedMaterial = new Material(particles) { color = new Color(0.8f, 0.8f, 0.8f) };
             }

@@ -115,7 +115,12 @@ namespace RoR2
     public class PositionIndicator : MonoBehaviour
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static Vector3 UpdatePositions(Camera sceneCamera, Vector3 position) => sceneCamera.ViewportToScreenPoint(sceneCamera.WorldToScreenPoint(position));
+        public static Vector3 UpdatePositions(Camera sceneCamera, Vector3 position)
+        {
+            // An indicator stays on screen: clamped in viewport space, then placed in screen pixels.
+            var viewport = sceneCamera.ScreenToViewportPoint(sceneCamera.WorldToScreenPoint(position));
+            return sceneCamera.ViewportToScreenPoint(new Vector3(Mathf.Clamp01(viewport.x), Mathf.Clamp01(viewport.y), viewport.z));
+        }
     }
     public class DamageDisplay : MonoBehaviour
     {

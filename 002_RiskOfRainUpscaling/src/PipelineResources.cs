@@ -103,8 +103,11 @@ internal sealed class PipelineResources
     {
         ReleaseCapture();
         var sources = new[] { Color, HudFree, Depth, Motion, DepthView, MotionView, Final };
-        // Frozen textures are not added to the shared list, so ReleaseCapture alone owns them.
-        Frozen = [.. sources.Select(source => Texture($"Frozen.{source.name}", source.width, source.height, source.format, transfer: false))];
+        // Frozen textures are not added to the shared list, so ReleaseCapture alone owns them; each
+        // is stored as it is made, so one that fails leaves the earlier ones for ReleaseCapture.
+        Frozen = new RenderTexture[sources.Length];
+        for (var i = 0; i < sources.Length; i++)
+            Frozen[i] = Texture($"Frozen.{sources[i].name}", sources[i].width, sources[i].height, sources[i].format, transfer: false);
         RequestFrame = frame; CapturedScene = null;
         var description = new NativeApi.CaptureDescription
         {

@@ -30,11 +30,11 @@ internal sealed class FrameGenerationTiming : IDisposable
         // loop is never set; the loop is built on a copy and only written back once all three
         // succeed.
         var begin = Insert(ref loop, "EarlyUpdate", typeof(SimulationStart), Begin, true);
-        var marked = Insert(ref loop, "PreLateUpdate", typeof(SimulationEnd), End, false);
+        var end = Insert(ref loop, "PreLateUpdate", typeof(SimulationEnd), End, false);
         var render = Insert(ref loop, "PostLateUpdate", typeof(RenderStart), Render, true);
         // Without all three entries there is no consistent frame to mark, so frame generation is
         // switched off instead of running on partial markers.
-        if (begin && marked && render)
+        if (begin && end && render)
         {
             PlayerLoop.SetPlayerLoop(loop); installed = true;
             limiter = new ReflexFrameLimiter(replaceLimiter, log);

@@ -15,8 +15,8 @@ internal static class ImageEffects{
 	/// </summary>
 	internal static bool Is(MonoBehaviour component){
 		Type type=component.GetType();
-		if(!types.TryGetValue(type, out bool is_type))
-			types[type]=is_type=type.GetMethod("OnRenderImage", BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance) is not null;
-		return is_type;
+		if(!types.TryGetValue(type, out bool isImageEffect))
+			types[type]=isImageEffect=type.GetMethod("OnRenderImage", BindingFlags.Public|BindingFlags.NonPublic|BindingFlags.Instance) is not null;
+		return isImageEffect;
 	}
 }

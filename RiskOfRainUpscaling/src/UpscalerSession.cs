@@ -126,7 +126,7 @@ namespace RiskOfRainUpscaling
             {
                 if (!Output.Create()) throw new InvalidOperationException("DLSS output texture allocation failed");
                 if (PostOutput && !PostOutput.Create()) throw new InvalidOperationException("Display-sized post-processing texture allocation failed");
-                NativeApi.UpscalerDescription d = new NativeApi.UpscalerDescription
+                NativeApi.UpscalerDescription description = new NativeApi.UpscalerDescription
                 {
                     Size = (uint)Marshal.SizeOf<NativeApi.UpscalerDescription>(), Version = 2,
                     Width = renderWidth, Height = renderHeight,
@@ -136,7 +136,7 @@ namespace RiskOfRainUpscaling
                 };
                 if (NativeApi.SetUpscalerBackend((int)upscaler) != 0) throw new InvalidOperationException("Upscaler preference rejected");
                 if (NativeApi.SetDlssPreset(DlssPolicy.NativePreset(preset)) != 0) throw new InvalidOperationException("DLSS preset rejected");
-                Context = NativeApi.UpscalerCreate(ref d);
+                Context = NativeApi.UpscalerCreate(ref description);
                 if (Context == IntPtr.Zero) throw new InvalidOperationException("Native DLAA setup failed; see native.log");
             }
             catch
@@ -353,7 +353,7 @@ namespace RiskOfRainUpscaling
             NativeApi.CameraFrame frame = new NativeApi.CameraFrame
             {
                 Size = (uint)Marshal.SizeOf<NativeApi.CameraFrame>(), Version = 1, Frame = f, Reset = reset ? 1 : 0,
-                Projection = Rows(gpuProjection), InverseProjection = Rows(gpuProjection.inverse), ClipToPrevious = Rows(mapping), PreviousToClip = Rows(mapping.inverse),
+                Projection = Columns(gpuProjection), InverseProjection = Columns(gpuProjection.inverse), ClipToPrevious = Columns(mapping), PreviousToClip = Columns(mapping.inverse),
                 JitterX = screenJitterX, JitterY = screenJitterY, MotionScaleX = 1, MotionScaleY = 1,
                 Near = camera.nearClipPlane, Far = camera.farClipPlane, Fov = camera.fieldOfView * Mathf.Deg2Rad, Aspect = camera.aspect,
                 PosX = p.x, PosY = p.y, PosZ = p.z,
@@ -480,7 +480,7 @@ namespace RiskOfRainUpscaling
         /// <summary>
         /// Sends the matrix column by column: A holds column 0, B column 1, and so on.
         /// </summary>
-        static NativeApi.Matrix16 Rows(Matrix4x4 m)
+        static NativeApi.Matrix16 Columns(Matrix4x4 m)
         {
             return new NativeApi.Matrix16 { A0 = m.m00, A1 = m.m10, A2 = m.m20, A3 = m.m30, B0 = m.m01, B1 = m.m11, B2 = m.m21, B3 = m.m31, C0 = m.m02, C1 = m.m12, C2 = m.m22, C3 = m.m32, D0 = m.m03, D1 = m.m13, D2 = m.m23, D3 = m.m33 };
         }
@@ -751,7 +751,7 @@ namespace RiskOfRainUpscaling
         {
             return CollectHighlights(outline) && DrawHighlights(outline, commands);
         }
-        Material SobelBuffer()
+        Material SobelBufferMaterial()
         {
             var sobel = camera.GetComponent<SobelCommandBuffer>();
             if (!sobel || !sobel.isActiveAndEnabled) return null;
@@ -769,11 +769,11 @@ namespace RiskOfRainUpscaling
                 commands.SetRenderTarget(new RenderTargetIdentifier(outlineMask));
                 commands.ClearRenderTarget(false, true, Color.clear);
                 bool anyHighlight = RecordHighlights(camera.GetComponent<OutlineHighlight>(), commands);
-                var sobelCommandBuffer = anyHighlight ? SobelBuffer() : null;
+                var sobelBufferMaterial = anyHighlight ? SobelBufferMaterial() : null;
                 if (anyHighlight)
                 {
-                    if (sobelCommandBuffer)
-                        commands.Blit(new RenderTargetIdentifier(BuiltinRenderTextureType.ResolvedDepth), new RenderTargetIdentifier(outlineSobel), sobelCommandBuffer);
+                    if (sobelBufferMaterial)
+                        commands.Blit(new RenderTargetIdentifier(BuiltinRenderTextureType.ResolvedDepth), new RenderTargetIdentifier(outlineSobel), sobelBufferMaterial);
                     else { commands.SetRenderTarget(new RenderTargetIdentifier(outlineSobel)); commands.ClearRenderTarget(false, true, Color.clear); }
                 }
                 // The camera target is restored on both paths, so later commands in this buffer
@@ -782,7 +782,7 @@ namespace RiskOfRainUpscaling
                 if (!loggedTemporal & anyHighlight)
                 {
                     loggedTemporal = true;
-                    log.Info("OUTLINES temporal: mask and Sobel edges drawn jittered at " + renderWidth + "x" + renderHeight + " before " + (Upscaled ? "DLSS" : "DLAA") + "; weight reconstructed in the DLSS alpha and composited at " + outlineComposite.width + "x" + outlineComposite.height + "; sobel=" + (sobelCommandBuffer ? "game SobelBuffer" : "none (tint only)"));
+                    log.Info("OUTLINES temporal: mask and Sobel edges drawn jittered at " + renderWidth + "x" + renderHeight + " before " + (Upscaled ? "DLSS" : "DLAA") + "; weight reconstructed in the DLSS alpha and composited at " + outlineComposite.width + "x" + outlineComposite.height + "; sobel=" + (sobelBufferMaterial ? "game SobelBuffer" : "none (tint only)"));
                 }
             }
             catch (Exception failure)
@@ -811,8 +811,8 @@ namespace RiskOfRainUpscaling
             }
             int width = destination.width, height = destination.height;
             int downScale = Math.Max(1, (int)outline.m_resolution);
-            var highlightCommandBuffer = highlightMaterial.Invoke(outline);
-            if (!highlightCommandBuffer) throw new InvalidOperationException("Outline material missing");
+            var material = highlightMaterial.Invoke(outline);
+            if (!material) throw new InvalidOperationException("Outline material missing");
             var temporaries = new List<RenderTexture>();
             RenderTexture Temporary(int w, int h, RenderTextureFormat format)
             {
@@ -865,8 +865,8 @@ namespace RiskOfRainUpscaling
                     mask = sharpen ? outlineDisplayMask : maskSource;
                     path = "mask=" + maskSource.width + "x" + maskSource.height + (Upscaled ? " upscale=" + (sharpen ? "sharpened" : "bilinear") : "");
                 }
-                highlightCommandBuffer.SetTexture("_OutlineMap", mask);
-                highlightCommandBuffer.SetColor("_Color", Color.white);
+                material.SetTexture("_OutlineMap", mask);
+                material.SetColor("_Color", Color.white);
                 var smaa = SmaaSheet();
                 if (loggedOutlines != path)
                 {
@@ -881,7 +881,7 @@ namespace RiskOfRainUpscaling
                 {
                     if (smaa == null)
                     {
-                        Graphics.Blit(source, destination, highlightCommandBuffer, 1);
+                        Graphics.Blit(source, destination, material, 1);
                         return;
                     }
                     var active = RenderTexture.active;
@@ -892,21 +892,20 @@ namespace RiskOfRainUpscaling
                     GL.Clear(false, true, Color.clear);
                     RenderTexture.active = active;
                     var maskOnly = Temporary(width, height, source.format);
-                    Graphics.Blit(tinted, maskOnly, highlightCommandBuffer, 1);
+                    Graphics.Blit(tinted, maskOnly, material, 1);
                     var smaaCanvas = Temporary(width, height, source.format);
-                    Graphics.Blit(source, smaaCanvas, highlightCommandBuffer, 1);
+                    Graphics.Blit(source, smaaCanvas, material, 1);
                     if (smaaCommands == null) smaaCommands = new CommandBuffer { name = "RiskOfRainUpscaling.Upscaling.OutlineSMAA" };
-                    var b = smaaCommands;
-                    b.Clear();
-                    b.GetTemporaryRT(edgesId, width, height, 0, FilterMode.Bilinear, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear);
-                    b.GetTemporaryRT(weightsId, width, height, 0, FilterMode.Bilinear, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear);
-                    RuntimeUtilities.BlitFullscreenTriangle(b, new RenderTargetIdentifier(maskOnly), new RenderTargetIdentifier(edgesId), smaa, 2, true);
-                    RuntimeUtilities.BlitFullscreenTriangle(b, new RenderTargetIdentifier(edgesId), new RenderTargetIdentifier(weightsId), smaa, 5);
-                    b.SetGlobalTexture("_BlendTex", new RenderTargetIdentifier(weightsId));
-                    RuntimeUtilities.BlitFullscreenTriangle(b, new RenderTargetIdentifier(smaaCanvas), new RenderTargetIdentifier(destination), smaa, 6);
-                    b.ReleaseTemporaryRT(edgesId);
-                    b.ReleaseTemporaryRT(weightsId);
-                    Graphics.ExecuteCommandBuffer(b);
+                    smaaCommands.Clear();
+                    smaaCommands.GetTemporaryRT(edgesId, width, height, 0, FilterMode.Bilinear, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear);
+                    smaaCommands.GetTemporaryRT(weightsId, width, height, 0, FilterMode.Bilinear, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear);
+                    RuntimeUtilities.BlitFullscreenTriangle(smaaCommands, new RenderTargetIdentifier(maskOnly), new RenderTargetIdentifier(edgesId), smaa, 2, true);
+                    RuntimeUtilities.BlitFullscreenTriangle(smaaCommands, new RenderTargetIdentifier(edgesId), new RenderTargetIdentifier(weightsId), smaa, 5);
+                    smaaCommands.SetGlobalTexture("_BlendTex", new RenderTargetIdentifier(weightsId));
+                    RuntimeUtilities.BlitFullscreenTriangle(smaaCommands, new RenderTargetIdentifier(smaaCanvas), new RenderTargetIdentifier(destination), smaa, 6);
+                    smaaCommands.ReleaseTemporaryRT(edgesId);
+                    smaaCommands.ReleaseTemporaryRT(weightsId);
+                    Graphics.ExecuteCommandBuffer(smaaCommands);
                 }
                 finally { if (previousSobel) Shader.SetGlobalTexture(sobelTextureId, previousSobel); }
             }
@@ -991,33 +990,33 @@ namespace RiskOfRainUpscaling
         }
         string DrawFullResolutionMask(OutlineHighlight outline)
         {
-            var c = fullResolutionCommands = fullResolutionCommands ?? new CommandBuffer { name = "RiskOfRainUpscaling.Upscaling.FullResolutionOutlines" };
-            c.Clear();
+            var commands = fullResolutionCommands = fullResolutionCommands ?? new CommandBuffer { name = "RiskOfRainUpscaling.Upscaling.FullResolutionOutlines" };
+            commands.Clear();
             var previousDepth = Shader.GetGlobalTexture(cameraDepthId);
             bool any = CollectHighlights(outline);
-            c.IssuePluginEventAndData(NativeApi.UpscalerGetOutlineOcclusionEvent(), Time.frameCount, Context);
+            commands.IssuePluginEventAndData(NativeApi.UpscalerGetOutlineOcclusionEvent(), Time.frameCount, Context);
             // Object depth uses the unjittered projection so it lines up with the display-sized
             // mask.
-            c.SetViewProjectionMatrices(camera.worldToCameraMatrix, jittered ? original : camera.projectionMatrix);
-            c.SetRenderTarget(new RenderTargetIdentifier(outlineDisplayMask), new RenderTargetIdentifier(outlineObjectDepth));
-            c.ClearRenderTarget(true, true, Color.clear);
-            int objectDraws = any ? DrawObjectDepth(c) : 0;
-            c.SetRenderTarget(new RenderTargetIdentifier(outlineDisplayMask));
-            c.ClearRenderTarget(false, true, Color.clear);
+            commands.SetViewProjectionMatrices(camera.worldToCameraMatrix, jittered ? original : camera.projectionMatrix);
+            commands.SetRenderTarget(new RenderTargetIdentifier(outlineDisplayMask), new RenderTargetIdentifier(outlineObjectDepth));
+            commands.ClearRenderTarget(true, true, Color.clear);
+            int objectDraws = any ? DrawObjectDepth(commands) : 0;
+            commands.SetRenderTarget(new RenderTargetIdentifier(outlineDisplayMask));
+            commands.ClearRenderTarget(false, true, Color.clear);
             // Highlight techniques sample the depth view: give them the display-sized occlusion buffer
-            c.SetGlobalTexture(cameraDepthId, new RenderTargetIdentifier(outlineOcclusion));
-            bool recorded = any && DrawHighlights(outline, c);
+            commands.SetGlobalTexture(cameraDepthId, new RenderTargetIdentifier(outlineOcclusion));
+            bool recorded = any && DrawHighlights(outline, commands);
             // Camera depth is put back to its earlier texture, or to the built-in depth when there
             // was none.
-            c.SetGlobalTexture(cameraDepthId, previousDepth ? new RenderTargetIdentifier(previousDepth) : new RenderTargetIdentifier(BuiltinRenderTextureType.Depth));
-            bool sobel = recorded && SobelBuffer();
-            if (sobel) c.IssuePluginEventAndData(NativeApi.UpscalerGetOutlineSobelEvent(), Time.frameCount, Context);
+            commands.SetGlobalTexture(cameraDepthId, previousDepth ? new RenderTargetIdentifier(previousDepth) : new RenderTargetIdentifier(BuiltinRenderTextureType.Depth));
+            bool sobel = recorded && SobelBufferMaterial();
+            if (sobel) commands.IssuePluginEventAndData(NativeApi.UpscalerGetOutlineSobelEvent(), Time.frameCount, Context);
             else
             {
-                c.SetRenderTarget(new RenderTargetIdentifier(outlineDisplaySobel));
-                c.ClearRenderTarget(false, true, Color.clear);
+                commands.SetRenderTarget(new RenderTargetIdentifier(outlineDisplaySobel));
+                commands.ClearRenderTarget(false, true, Color.clear);
             }
-            Graphics.ExecuteCommandBuffer(c);
+            Graphics.ExecuteCommandBuffer(commands);
             return "objects=" + highlighted.Count + " depthDraws=" + objectDraws + " sobel=" + (sobel ? "8x anti-aliased" : "none (tint only)");
         }
         PropertySheet SmaaSheet()

@@ -6,7 +6,7 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.Rendering;
 
-using Reflection = System.Reflection.BindingFlags;
+using BindingFlags = System.Reflection.BindingFlags;
 
 namespace RiskOfRainUpscaling;
 
@@ -55,7 +55,7 @@ internal sealed class PipelineResources
             {
                 Size = (uint)Marshal.SizeOf<NativeApi.DiagnosticsDescription>(), Version = 1, InputWidth = InputWidth,
                 InputHeight = InputHeight, OutputWidth = Width, OutputHeight = Height, Near = Near, Far = Far,
-                DepthRange = 200f, MotionGain = 20f, ReversedDepth = SystemInfo.usesReversedZBuffer ? 1 : 0,
+                DepthRange = RenderPipeline.DepthPreviewRange, MotionGain = RenderPipeline.MotionPreviewGain, ReversedDepth = SystemInfo.usesReversedZBuffer ? 1 : 0,
                 Depth = Depth.GetNativeTexturePtr(), Motion = Motion.GetNativeTexturePtr(),
                 DepthPreview = DepthView.GetNativeTexturePtr(), MotionPreview = MotionView.GetNativeTexturePtr(),
                 FinalColor = Final.GetNativeTexturePtr(), SceneColor = Color.GetNativeTexturePtr(),
@@ -282,7 +282,7 @@ internal sealed class PipelineResources
             return false;
         var last = Scene.GetComponents<MonoBehaviour>().Where(component =>
             component && component.isActiveAndEnabled && component.GetType().GetMethod(
-                "OnRenderImage", Reflection.Instance | Reflection.NonPublic | Reflection.Public) != null).LastOrDefault();
+                "OnRenderImage", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public) != null).LastOrDefault();
         return last == Tail;
     }
 

@@ -28,7 +28,7 @@ using System.Runtime.InteropServices;
 namespace RiskOfRainUpscaling
 {
 [BepInPlugin(Guid, "Risk of Rain Upscaling", Version)]
-[BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(RiskOfOptionsIntegration.Guid, BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class Plugin : BaseUnityPlugin
 {
     internal const string Guid = "telvivex.riskofrainupscaling";
@@ -55,9 +55,9 @@ public sealed class Plugin : BaseUnityPlugin
         if (Time.unscaledTime < nextScan) return;
         nextScan = Time.unscaledTime + 2f;
         if (log.IsEnabled(ModLogLevel.Debug)) ScanCameras();
-        var b = RoR2Application.GetBuildId();
+        var build = RoR2Application.GetBuildId();
         // The build id is logged once at first and again only when it changes.
-        if (b != lastBuild) { lastBuild = b; Write("RoR2 build=" + b); }
+        if (build != lastBuild) { lastBuild = build; Write("RoR2 build=" + build); }
     }
 
     private static string PipelineName()
@@ -120,7 +120,7 @@ public sealed class Plugin : BaseUnityPlugin
         Directory.CreateDirectory(logFolder);
         log = new ModLog(settings.Logging.Allows, (level, message) => settings.Logging.Write(Logger, level, message),
             Path.Combine(logFolder, "managed.log"));
-        if (Chainloader.PluginInfos.ContainsKey("com.rune580.riskofoptions"))
+        if (Chainloader.PluginInfos.ContainsKey(RiskOfOptionsIntegration.Guid))
         {
             try
             {
@@ -313,6 +313,6 @@ public sealed class Plugin : BaseUnityPlugin
     }
     private volatile bool sharpnessPending = true, frameGenerationMultiplierPending = true, frameGenerationRestartPrompt;
     private UpscalerBackend ActiveUpscaler() => pipeline?.ResolvedUpscaler ??
-        DlssPolicy.Resolve(settings.Upscaler.Value, 0, SystemInfo.graphicsDeviceVendorID == 0x10de);
+        DlssPolicy.Resolve(settings.Upscaler.Value, 0, SystemInfo.graphicsDeviceVendorID == DlssPolicy.NvidiaVendorId);
 }
 }

@@ -31,7 +31,7 @@ sealed class RenderPipeline : IDisposable
     readonly ConfigEntry<OutlineMode> outlines;
     int autoUpscaler;
     internal UpscalerBackend ResolvedUpscaler => DlssPolicy.Resolve(upscaler.Value, autoUpscaler,
-        SystemInfo.graphicsDeviceVendorID == 0x10DE);
+        SystemInfo.graphicsDeviceVendorID == DlssPolicy.NvidiaVendorId);
     readonly ConfigEntry<float> mipBiasOffset;
     DlaaPlacement placement;
     float nextMipScan, nextMotionScan;
@@ -401,8 +401,7 @@ sealed class RenderPipeline : IDisposable
     static void Panel(Texture texture, string label, float x, float y, float width, float height)
     {
         GUI.DrawTexture(new Rect(x + 4, y, width - 8, height - 4), texture, ScaleMode.ScaleToFit, false);
-        // MotionPreviewGain (20) is reused here only as the label height in pixels.
-        GUI.Label(new Rect(x + 6, y + height - 2, width - 12, MotionPreviewGain), label);
+        GUI.Label(new Rect(x + 6, y + height - 2, width - 12, 20), label);
     }
 
     internal RenderPipeline(Plugin plugin, ModSettings settings, ModLog log,
@@ -1274,7 +1273,7 @@ sealed class RenderPipeline : IDisposable
                 try
                 {
                     var blur = layer.GetSettings<MotionBlur>();
-                    LogDebug("POST_PROCESS camera=" + camera.name + " active=" + layer.isActiveAndEnabled + " antialiasing=" + layer.antialiasingMode + " motionBlurSetting=" + (blur ? ((blur.active && blur.enabled.value)).ToString() : "unavailable") + " shutterAngle=" + (blur ? blur.shutterAngle.value.ToString() : "unavailable"));
+                    LogDebug("POST_PROCESS camera=" + camera.name + " active=" + layer.isActiveAndEnabled + " antialiasing=" + layer.antialiasingMode + " motionBlurSetting=" + (blur ? (blur.active && blur.enabled.value).ToString() : "unavailable") + " shutterAngle=" + (blur ? blur.shutterAngle.value.ToString() : "unavailable"));
                 }
                 catch (Exception error)
                 {
@@ -1389,7 +1388,7 @@ sealed class RenderPipeline : IDisposable
     [Serializable]
     internal sealed class CaptureMetadata
     {
-        public string version = "1.0.1"; public string utc; public string scene;
+        public string version = Plugin.Version; public string utc; public string scene;
         public string reconstructionMode = "Off"; public string dlssQuality = "none";
         public string upscaler = "none";
         public string colorSpace; public string upscalerColorInput = "none";

@@ -28,10 +28,10 @@ namespace RiskOfRainUpscaling
         internal static void Register(ModSettings settings, GameFrameRateSetting frameRate, Func<bool> fsr, Func<bool> dlss, Action<string> warning)
         {
             ModSettingsManager.SetModDescription("Adds upscaling and frame generation to Risk of Rain 2. This is offered in two flavors: DLSS or AMD FSR. Also supports frame generation (2x-6x on NVIDIA, 2x on FSR). Enabling frame generation requires a restart for the D3D12 bridge.",
-                "telvivex.riskofrainupscaling", "Risk of Rain Upscaling");
+                Plugin.Guid, "Risk of Rain Upscaling");
             try
             {
-                ModSettingsManager.SetModIcon(LoadIcon(), "telvivex.riskofrainupscaling", "Risk of Rain Upscaling");
+                ModSettingsManager.SetModIcon(LoadIcon(), Plugin.Guid, "Risk of Rain Upscaling");
             }
             catch (Exception exception) { warning("Risk of Options icon unavailable: " + exception.Message); }
 
@@ -134,7 +134,7 @@ namespace RiskOfRainUpscaling
             if (!icon.LoadImage(image.ToArray())) throw new InvalidDataException("icon-45.png");
             return Sprite.Create(icon, new Rect(0, 0, icon.width, icon.height), new Vector2(0.5f, 0.5f));
         }
-        private static void Add(BaseOption option) { ModSettingsManager.AddOption(option, "telvivex.riskofrainupscaling", "Risk of Rain Upscaling"); }
+        private static void Add(BaseOption option) { ModSettingsManager.AddOption(option, Plugin.Guid, "Risk of Rain Upscaling"); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static bool IsBindingHotkey() => Object.FindObjectOfType<KeyBindUtil>() != null;
